@@ -409,8 +409,8 @@ namespace PEPWindowsService
                             }
                         }
 
-                        // If this was a PEP message (a pep object was created), then delete the file.
-                        if (pepMessage != null)
+                        // If this was a PEP message (a pep object was created), or it is too old, then delete the file.
+                        if (pepMessage != null || _ageLimit <= diff)
                         {
                             File.Delete(filePath);
                         }
