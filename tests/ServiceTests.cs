@@ -1,9 +1,12 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Microsoft.Win32;
 using PEPServer;
 using PEPWSCommon;
+using Sage.PEP.Client;
 using Xunit;
 
 namespace PEPWindowsService.Tests
@@ -16,8 +19,10 @@ namespace PEPWindowsService.Tests
     {
         private const string PEPKey = @"SOFTWARE\Sage\PEP";
         private const string Url = "http://localhost:8931/";
+        private const string Marker = "6FE5C6E87E8048dcA7CBF393B2CF521C";
         private static readonly string MessagePath = PEPWSConstants.GetLocalMessagePath();
         private static readonly string PluginLog = Path.Combine(MessagePath, "SamplePEPPlugin.log");
+        private static readonly string BaseDirectory = AppDomain.CurrentDomain.BaseDirectory;
         private readonly PEPWebService _server = new PEPWebService(Url);
         private readonly TestService _service = new TestService();
 
@@ -46,7 +51,8 @@ namespace PEPWindowsService.Tests
             Cleanup();
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PEPKey))
             {
-                key.SetValue("PEPWSPluginPath", AppDomain.CurrentDomain.BaseDirectory);
+                // a missing folder first: each folder of the list is tried.
+                key.SetValue("PEPWSPluginPath", "/nonexistent;" + BaseDirectory);
             }
             _server.Start();
         }
@@ -66,13 +72,18 @@ namespace PEPWindowsService.Tests
             File.Delete(PluginLog);
         }
 
-        private static string Drop(string name, string command, string items = "")
+        private static string Message(string name, string command, string items = "")
+        {
+            return "<PEP><B6A748F2048D406fBF7D7B38396A189A value=\"4D8A68CD69CA408fAFFFEE3D7F8B13E6\" />" +
+                "<command value=\"" + command + "\" /><application value=\"SampleApp\" /><tag1 value=\"" + name + "\" /><tag2 value=\"second\" />" +
+                "<CustomEnvironmentFields><item key=\"OS\" value=\"Linux\" /><item key=\"Empty\" value=\"\" />" + items + "</CustomEnvironmentFields>" +
+                "<ApplicationDataFields><item key=\"Version\" value=\"1.0\" /></ApplicationDataFields></PEP>";
+        }
+
+        private static string Drop(string name, string xml)
         {
             string path = Path.Combine(MessagePath, "test-" + name + ".pep");
-            File.WriteAllText(path, "<PEP><B6A748F2048D406fBF7D7B38396A189A value=\"4D8A68CD69CA408fAFFFEE3D7F8B13E6\" />" +
-                "<command value=\"" + command + "\" /><application value=\"SampleApp\" /><tag1 value=\"first\" /><tag2 value=\"second\" />" +
-                "<CustomEnvironmentFields><item key=\"OS\" value=\"Linux\" /><item key=\"Empty\" value=\"\" />" + items + "</CustomEnvironmentFields>" +
-                "<ApplicationDataFields><item key=\"Version\" value=\"1.0\" /></ApplicationDataFields></PEP>");
+            File.WriteAllText(path, xml);
             return path;
         }
 
@@ -83,22 +94,149 @@ namespace PEPWindowsService.Tests
             return condition();
         }
 
+        /// <summary>
+        /// The message's application ID, tags and fields, and the plug-in's own field; no field with an empty value.
+        /// </summary>
+        private static void AssertCarriesTheMessage(string xml, string name)
+        {
+            Assert.Contains("<applicationID>SampleApp</applicationID>", xml);
+            Assert.Contains("<tag1>" + name + "</tag1>", xml);
+            Assert.Contains("<tag2>second</tag2>", xml);
+            Assert.Contains("key=\"OS\" value=\"Linux\"", xml);
+            Assert.Contains("key=\"Version\" value=\"1.0\"", xml);
+            Assert.Contains("key=\"SamplePlugin\"", xml);
+            Assert.DoesNotContain("Empty", xml);
+        }
+
+        private static Process Run(string program, string arguments)
+        {
+            return Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, WorkingDirectory = BaseDirectory });
+        }
+
         [Fact]
         public void UploadSendsTheMessageAndHandsTheReplyToThePlugin()
         {
             _service.CallOnStart();
-            string file = Drop("upload", "Sample");
+            string file = Drop("upload", Message("upload", "Sample"));
 
             Assert.True(WaitFor(() => !File.Exists(file) && File.Exists(PluginLog)));
             Assert.Contains("UPLOAD_SUCCESS", File.ReadAllText(PluginLog));
-            string sent = _server.Received[0];
-            Assert.Contains("<applicationID>SampleApp</applicationID>", sent);
-            Assert.Contains("<tag1>first</tag1>", sent);
-            Assert.Contains("<tag2>second</tag2>", sent);
-            Assert.Contains("key=\"OS\" value=\"Linux\"", sent);
-            Assert.Contains("key=\"Version\" value=\"1.0\"", sent);
-            Assert.Contains("key=\"SamplePlugin\"", sent);
-            Assert.DoesNotContain("Empty", sent);
+            AssertCarriesTheMessage(_server.Received[0], "upload");
+        }
+
+        [Fact]
+        public void StartUnderTheServiceHostLoadsThePluginAndWatchesTheFolder()
+        {
+            string lockFile = Path.Combine(Path.GetTempPath(), "pep-tests-service.lock");
+            Process host = Run("mono-service", "--no-daemon -l:" + lockFile + " PEPWindowsService.exe");
+            try
+            {
+                // the host may start watching after a drop: drop the message again until the plug-in has the reply.
+                for (int i = 0; i < 10 && !File.Exists(PluginLog); i++)
+                {
+                    Drop("start", Message("start", "Sample"));
+                    Thread.Sleep(1000);
+                }
+                Assert.True(File.Exists(PluginLog));
+            }
+            finally
+            {
+                host.Kill();
+                host.WaitForExit();
+                File.Delete(lockFile);
+            }
+        }
+
+        [Fact]
+        public void PreviewWritesThePopupXmlWithoutTheMarker()
+        {
+            _service.CallOnStart();
+            string file = Drop("preview", Message("preview", "Sample", "<item key=\"" + Marker + "\" value=\"" + Marker + "\" />"));
+
+            Assert.True(WaitFor(() => !File.Exists(file) && File.Exists(file + ".preview")));
+            string popup = File.ReadAllText(file + ".preview");
+            Assert.StartsWith("<popup>", popup);
+            AssertCarriesTheMessage(popup, "preview");
+            Assert.DoesNotContain(Marker, popup);
+            Assert.False(File.Exists(PluginLog));
+        }
+
+        [Fact]
+        public void GlobalShutdownDisablesTheClientAndLaterMessagesAreDeletedUnsent()
+        {
+            _server.Status = "UPLOAD_GLOBAL_SHUTDOWN";
+            _service.CallOnStart();
+            string file = Drop("shutdown", Message("shutdown", "Sample"));
+            Assert.True(WaitFor(() => !File.Exists(file)));
+            Assert.True(new PEPClient().IsPEPGloballyDisabled());
+            Assert.False(File.Exists(PluginLog));
+
+            file = Drop("after", Message("after", "Sample"));
+            Assert.True(WaitFor(() => !File.Exists(file)));
+            Assert.DoesNotContain(_server.Received.ToArray(), message => message.Contains("<tag1>after</tag1>"));
+        }
+
+        [Fact]
+        public void RegistryGlobalDisableDeletesMessagesUnsent()
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(PEPKey, true))
+            {
+                key.SetValue("GlobalDisable", 1);
+            }
+            _service.CallOnStart();
+            string file = Drop("disabled", Message("disabled", "Sample"));
+
+            Assert.True(WaitFor(() => !File.Exists(file)));
+            Assert.Empty(_server.Received);
+        }
+
+        [Fact]
+        public void OldAndUnclaimedMessagesAreDeletedUnsentAndOtherFilesStay()
+        {
+            _service.CallOnStart();
+            string foreign = Drop("foreign", Message("foreign", "Sample").Replace("4D8A68CD69CA408fAFFFEE3D7F8B13E6", "0"));
+
+            // Mono takes a file's creation time from its oldest time stamp, which the move keeps.
+            string old = Path.Combine(MessagePath, "test-old.pep");
+            string scratch = Path.GetTempFileName();
+            File.WriteAllText(scratch, Message("old", "Sample"));
+            File.SetLastWriteTime(scratch, DateTime.Now.AddHours(-2));
+            File.Move(scratch, old);
+
+            string unclaimed = Drop("unclaimed", Message("unclaimed", "Other"));
+
+            Assert.True(WaitFor(() => !File.Exists(old) && !File.Exists(unclaimed)));
+            Thread.Sleep(1000);
+            Assert.True(File.Exists(foreign));
+            Assert.Empty(_server.Received);
+        }
+
+        [Fact]
+        public void OnlyAssembliesSignedWithTheServiceKeyAreTrusted()
+        {
+            Assert.True(PEPWindowsService.AuthenticateSignedAssembly(Path.Combine(BaseDirectory, "SamplePEPPlugin.dll")));
+            Assert.False(PEPWindowsService.AuthenticateSignedAssembly(Path.Combine(BaseDirectory, "xunit.core.dll")));
+            Assert.False(PEPWindowsService.AuthenticateSignedAssembly(Path.Combine(BaseDirectory, "PEPWindowsService.Tests.pdb")));
+            Assert.False(PEPWindowsService.AuthenticateSignedAssembly(Path.Combine(BaseDirectory, "missing.dll")));
+        }
+
+        [Fact]
+        public void StopLeavesLaterMessages()
+        {
+            _service.CallOnStart();
+            _service.CallOnStop();
+            string file = Drop("stopped", Message("stopped", "Sample"));
+
+            Thread.Sleep(1500);
+            Assert.True(File.Exists(file));
+        }
+
+        [Fact]
+        public void InstallRunsUnderInstallUtil()
+        {
+            Process install = Run("mono", "/usr/lib/mono/4.5/installutil.exe PEPWindowsService.exe");
+            install.WaitForExit();
+            Assert.Equal(0, install.ExitCode);
         }
     }
 }
