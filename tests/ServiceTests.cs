@@ -131,13 +131,13 @@ namespace PEPWindowsService.Tests
             Process host = Run("mono-service", "--no-daemon -l:" + lockFile + " PEPWindowsService.exe");
             try
             {
-                // the host may start watching after a drop: drop the message again until the plug-in has the reply.
-                for (int i = 0; i < 10 && !File.Exists(PluginLog); i++)
+                // the host may start watching after a drop: drop the message again while the server has seen none.
+                for (int i = 0; i < 10 && _server.Received.Count == 0; i++)
                 {
                     Drop("start", Message("start", "Sample"));
-                    Thread.Sleep(1000);
+                    Thread.Sleep(2000);
                 }
-                Assert.True(File.Exists(PluginLog));
+                Assert.True(WaitFor(() => File.Exists(PluginLog)));
             }
             finally
             {
