@@ -1,4 +1,6 @@
+using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
 using System;
@@ -58,7 +60,7 @@ namespace PEPWindowsService
         }
 
         /// <summary>
-        /// Confirms that signed assembly is signed with the same public key as this service.
+        /// Confirms that signed assembly is signed with the same public key as this service, and that its signature is valid.
         /// </summary>
         /// <param name="path">Path of the assembly to examine.</param>
         /// <returns>Whether or not it is safe to load this assembly.</returns>
@@ -81,7 +83,7 @@ namespace PEPWindowsService
 
                     if (amToken != null && sPublic != null)
                     {
-                        trustedDLL = (amToken == sPublic);
+                        trustedDLL = (amToken == sPublic) && VerifyStrongNameSignature(path, am1.GetPublicKey());
                     }
                 }
 
@@ -117,6 +119,63 @@ namespace PEPWindowsService
             }
 
             return trustedDLL;
+        }
+
+        /// <summary>
+        /// Checks the strong-name signature of an assembly against the public key in its name. The file is hashed as it
+        /// was signed: headers with the checksum and the certificate table entry zeroed, then each section, less the signature.
+        /// </summary>
+        /// <param name="path">Path of the assembly to examine.</param>
+        /// <param name="publicKey">Public key blob of the assembly's name.</param>
+        /// <returns>Whether the signature is valid.</returns>
+        private static bool VerifyStrongNameSignature(string path, byte[] publicKey)
+        {
+            byte[] image = File.ReadAllBytes(path);
+            int peHeader = BitConverter.ToInt32(image, 0x3C);
+            int optionalHeader = peHeader + 24;
+            int dataDirectories = optionalHeader + (BitConverter.ToUInt16(image, optionalHeader) == 0x20B ? 112 : 96);
+            int sectionTable = optionalHeader + BitConverter.ToUInt16(image, peHeader + 20);
+            int sectionTableEnd = sectionTable + 40 * BitConverter.ToUInt16(image, peHeader + 6);
+
+            Func<int, int> fileOffset = rva =>
+            {
+                for (int section = sectionTable; section < sectionTableEnd; section += 40)
+                {
+                    int virtualAddress = BitConverter.ToInt32(image, section + 12);
+                    if (rva >= virtualAddress && rva < virtualAddress + BitConverter.ToInt32(image, section + 8))
+                        return rva - virtualAddress + BitConverter.ToInt32(image, section + 20);
+                }
+                throw new ArgumentOutOfRangeException("rva");
+            };
+
+            // the CLI header (data directory 14) holds the place and size of the signature.
+            int cliHeader = fileOffset(BitConverter.ToInt32(image, dataDirectories + 14 * 8));
+            int signature = fileOffset(BitConverter.ToInt32(image, cliHeader + 32));
+            int signatureSize = BitConverter.ToInt32(image, cliHeader + 36);
+            byte[] signatureValue = image.Skip(signature).Take(signatureSize).Reverse().ToArray();
+
+            Array.Clear(image, optionalHeader + 64, 4);
+            Array.Clear(image, dataDirectories + 4 * 8, 8);
+            var signedContent = new MemoryStream();
+            signedContent.Write(image, 0, sectionTableEnd);
+            for (int section = sectionTable; section < sectionTableEnd; section += 40)
+            {
+                int start = BitConverter.ToInt32(image, section + 20);
+                int end = start + BitConverter.ToInt32(image, section + 16);
+                if (signature >= start && signature < end)
+                {
+                    signedContent.Write(image, start, signature - start);
+                    start = signature + signatureSize;
+                }
+                signedContent.Write(image, start, end - start);
+            }
+
+            using (var rsa = new RSACryptoServiceProvider())
+            {
+                // the key blob follows the 12 bytes that name its algorithms.
+                rsa.ImportCspBlob(publicKey.Skip(12).ToArray());
+                return rsa.VerifyData(signedContent.ToArray(), "SHA1", signatureValue);
+            }
         }
 
         /// <summary>

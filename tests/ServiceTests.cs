@@ -218,6 +218,14 @@ namespace PEPWindowsService.Tests
             Assert.False(PEPWindowsService.AuthenticateSignedAssembly(Path.Combine(BaseDirectory, "xunit.core.dll")));
             Assert.False(PEPWindowsService.AuthenticateSignedAssembly(Path.Combine(BaseDirectory, "PEPWindowsService.Tests.pdb")));
             Assert.False(PEPWindowsService.AuthenticateSignedAssembly(Path.Combine(BaseDirectory, "missing.dll")));
+
+            // a copy of the plug-in changed after it was signed keeps the token of the key, but not a valid signature.
+            string changed = Path.Combine(Path.GetTempPath(), "ChangedPEPPlugin.dll");
+            byte[] image = File.ReadAllBytes(Path.Combine(BaseDirectory, "SamplePEPPlugin.dll"));
+            image[image.Length - 1] ^= 1;
+            File.WriteAllBytes(changed, image);
+            Assert.False(PEPWindowsService.AuthenticateSignedAssembly(changed));
+            File.Delete(changed);
         }
 
         [Fact]
