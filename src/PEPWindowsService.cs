@@ -104,7 +104,8 @@ namespace PEPWindowsService
 
                         if (subject != null && subject.Contains("Sage"))
                         {
-                            trustedDLL = true;
+                            // and that the certificate chains to a trusted root.
+                            trustedDLL = new X509Chain().Build(new X509Certificate2(nativeCert));
                         }
                     }
                 }
