@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
@@ -382,6 +383,7 @@ namespace PEPWindowsService
         /// </summary>
         /// <param name="source">Object sender.</param>
         /// <param name="e">Event data.</param>
+        [MethodImpl(MethodImplOptions.Synchronized)] // one handler at a time: one file raises both Created and Changed.
         private void HandlePEPMessage(Object source, FileSystemEventArgs e)
         {
             try

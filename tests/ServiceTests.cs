@@ -122,6 +122,10 @@ namespace PEPWindowsService.Tests
             Assert.True(WaitFor(() => !File.Exists(file) && File.Exists(PluginLog)));
             Assert.Contains("UPLOAD_SUCCESS", File.ReadAllText(PluginLog));
             AssertCarriesTheMessage(_server.Received[0], "upload");
+
+            // the file's Created and Changed events each start a handler: the message is still sent once.
+            Thread.Sleep(1000);
+            Assert.Single(_server.Received);
         }
 
         [Fact]
