@@ -460,10 +460,8 @@ namespace PEPWindowsService
                                     }
                                 }
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
-                                string test1 = ex.ToString();
-                                test1 += "dummy stuff";
                             }
                             finally
                             {
