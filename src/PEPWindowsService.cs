@@ -274,7 +274,7 @@ namespace PEPWindowsService
             if (node == null || node.Attributes == null || node.Attributes["value"] == null)
                 return null;
 
-            // must match the adversarial value.
+            // must match the marker value.
             if (!node.Attributes["value"].InnerXml.Equals("4D8A68CD69CA408fAFFFEE3D7F8B13E6")) return null;
 
             node = xmlDoc.SelectSingleNode("/PEP/command");
