@@ -72,19 +72,19 @@ namespace PEPWindowsService
             try
             {
                 // Check if a Managed Code PEP
-                AssemblyName am1 = AssemblyName.GetAssemblyName(path);
+                AssemblyName assemblyName = AssemblyName.GetAssemblyName(path);
 
-                if (am1 != null)
+                if (assemblyName != null)
                 {
                     // Get public token
-                    String amToken = Convert.ToBase64String(am1.GetPublicKeyToken());
+                    String amToken = Convert.ToBase64String(assemblyName.GetPublicKeyToken());
 
                     // Validate that key is placed here
                     String sPublic = Convert.ToBase64String(Assembly.GetExecutingAssembly().GetName().GetPublicKeyToken());
 
                     if (amToken != null && sPublic != null)
                     {
-                        trustedDLL = (amToken == sPublic) && VerifyStrongNameSignature(path, am1.GetPublicKey());
+                        trustedDLL = (amToken == sPublic) && VerifyStrongNameSignature(path, assemblyName.GetPublicKey());
                     }
                 }
 
